@@ -192,7 +192,7 @@ namespace CalteDex
             int native;
             // Only read-control and attribute-read access are asked for, which is enough to read
             // owner, DACL and file information.
-            using (var h = NativeFile.Open(dir, NativeFile.READ_CONTROL | NativeFile.FILE_READ_ATTRIBUTES, out native))
+            using (var h = NativeFile.Open(dir, NativeFile.ReadControl | NativeFile.FileReadAttributes, out native))
             {
                 // The two error codes treated as missing return "", which tells the caller to
                 // create the folder again; any other open failure counts as untrusted.
@@ -279,7 +279,7 @@ namespace CalteDex
                 // The handle carries the rights to read and rewrite owner and DACL, so every
                 // change goes to the object that was opened, not to a fresh path lookup.
                 using (var h = NativeFile.Open(p,
-                    NativeFile.READ_CONTROL | NativeFile.WRITE_DAC | NativeFile.WRITE_OWNER | NativeFile.FILE_READ_ATTRIBUTES, out no))
+                    NativeFile.ReadControl | NativeFile.WriteDac | NativeFile.WriteOwner | NativeFile.FileReadAttributes, out no))
                 {
                     if (h.IsInvalid) { r.Notes.Add("cannot open " + p + ", error " + no); continue; }
                     NativeFile.BY_HANDLE_FILE_INFORMATION info;
@@ -329,7 +329,7 @@ namespace CalteDex
         {
             int no;
             // A fresh handle is opened so that the check and the delete refer to the same object.
-            using (var h = NativeFile.Open(p, NativeFile.DELETE | NativeFile.FILE_READ_ATTRIBUTES, out no))
+            using (var h = NativeFile.Open(p, NativeFile.Delete | NativeFile.FileReadAttributes, out no))
             {
                 if (h.IsInvalid) { r.Notes.Add("cannot remove link " + p + ", error " + no); return; }
                 try

@@ -152,7 +152,7 @@ namespace CalteDex
 
             // The signature covers the nonce and the header origin along with the returned fields.
             // The reply leaves out the nonce and origin, which the caller already sent.
-            byte[] msg = Protocol.ProofMessage(nonce, r.Origin, s.DeviceId, filt, user, ts);
+            string msg = Protocol.ProofMessage(nonce, r.Origin, s.DeviceId, filt, user, ts);
             string sig = Protocol.Sign(secret, msg);
 
             res.Status = 200;

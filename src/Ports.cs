@@ -47,12 +47,6 @@ namespace CalteDex
 
     public enum RegisterOutcome { Failed, Issued, Known }
 
-    public interface ICommandSink
-    {
-        void Accept(string site, JArray commands, AgentState state);
-        List<string> Repair(AgentState state);
-    }
-
     public interface IUpdateLauncher
     {
         CommandRecord Accept(string site, JObject manifest, AgentState s);

@@ -25,7 +25,7 @@ namespace CalteDex
                 () => AgentHost.Create(),
                 () => System.ServiceProcess.ServiceBase.Run(new AgentService()),
                 Console.ReadLine, AgentHost.ServiceIsRunning,
-                () => AgentHost.Create(readOnly: true));
+                () => AgentHost.Create(diagnostic: true));
         }
 
         // The seams are delegates rather than DI: a service host has no console, which is why
