@@ -107,10 +107,9 @@ namespace CalteDex
                     byte[] b = body(Protocol.UnixSeconds(utcNow()) + s.ServerOffsetSeconds);
                     HttpResult r = http.Post(Url(site, "FilterDevice/Heartbeat"), b,
                         new Dictionary<string, string> { [Protocol.SignatureHeader] = Protocol.Sign(secret, b) });
-                    if (r == null) { reply.Error = "no reply"; continue; }
-                    reply.Status = r.Status;
-                    if (r.Status != 200) { reply.Error = "HTTP " + r.Status; continue; }
-                    Read(JObject.Parse(r.Body ?? ""), reply, s, utcNow);
+                    if (r == null) reply.Error = "no reply";
+                    else if (r.Status != 200) { reply.Status = r.Status; reply.Error = "HTTP " + r.Status; }
+                    else { reply.Status = 200; Read(JObject.Parse(r.Body ?? ""), reply, s, utcNow); }
                 }
                 catch (Exception e)
                 {
