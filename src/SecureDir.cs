@@ -1,11 +1,79 @@
-// SKELETON: to be written (issue 5).
+/*
+ * Decides whether a folder can be trusted with files the agent hands to other programs: it must
+ * exist, be held by SYSTEM or Administrators, and grant no one else a right to write into it.
+ * EnsureTrusted creates a missing folder with the same protected DACL as the data folder and
+ * reads owner and DACL through a handle opened on the folder itself, as AgentPaths does.
+ */
 using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Security.AccessControl;
 using System.Security.Principal;
+
 namespace CalteDex
 {
     public static class SecureDir
     {
-        public static bool IsTrustedOwner(SecurityIdentifier owner) { throw new NotImplementedException(); }
-        public static bool EnsureTrusted(string dir, ILog log) { throw new NotImplementedException(); }
+        private static readonly SecurityIdentifier SystemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+        private static readonly SecurityIdentifier AdminsSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+        // A placeholder, not a principal: it only passes rights on to whoever creates an entry,
+        // and creating one already needs a right this check refuses.
+        private static readonly SecurityIdentifier CreatorOwnerSid = new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null);
+
+        // Every right that changes the folder, its entries or their security. The two raw bits are
+        // GENERIC_ALL and GENERIC_WRITE, which inherit-only entries may carry unmapped.
+        private const FileSystemRights WriteRights = FileSystemRights.WriteData | FileSystemRights.AppendData |
+            FileSystemRights.WriteExtendedAttributes | FileSystemRights.WriteAttributes |
+            FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.Delete |
+            FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership | (FileSystemRights)0x50000000;
+
+        public static bool IsTrustedOwner(SecurityIdentifier owner)
+        {
+            return owner != null && (owner.Equals(SystemSid) || owner.Equals(AdminsSid));
+        }
+
+        /// <summary>False, with a log line saying why, unless the folder is there and trusted.</summary>
+        public static bool EnsureTrusted(string dir, ILog log)
+        {
+            try
+            {
+                // Full control for SYSTEM and Administrators only, inherited by what is put inside.
+                var sd = new RawSecurityDescriptor("D:P(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)");
+                var b = new byte[sd.BinaryLength];
+                sd.GetBinaryForm(b, 0);
+                NativeFile.CreateDirectory(dir, b);
+                string problem = WhyUntrusted(dir);
+                if (problem == null) return true;
+                log.Error("Folder not trusted (" + problem + "): " + dir);
+            }
+            catch (Exception e) { log.Error("Folder could not be checked: " + dir, e); }
+            return false;
+        }
+
+        private static string WhyUntrusted(string dir)
+        {
+            int native;
+            // Opened without following reparse points, so a link is judged as itself.
+            using (var h = NativeFile.Open(dir, NativeFile.ReadControl | NativeFile.FileReadAttributes, out native))
+            {
+                if (h.IsInvalid) throw new Win32Exception(native);
+                var info = NativeFile.Info(h);
+                if (info.IsReparsePoint) return "reparse point";
+                if (!info.IsDirectory) return "not a folder";
+                var acl = new HandleSecurity(true, h, AccessControlSections.Access | AccessControlSections.Owner);
+                var owner = (SecurityIdentifier)acl.GetOwner(typeof(SecurityIdentifier));
+                if (!IsTrustedOwner(owner)) return "owner " + owner;
+                foreach (var rule in acl.GetAccessRules(true, true, typeof(SecurityIdentifier)).Cast<AccessRule<FileSystemRights>>())
+                {
+                    var sid = (SecurityIdentifier)rule.IdentityReference;
+                    // Deny entries only take rights away.
+                    if (rule.AccessControlType != AccessControlType.Allow || IsTrustedOwner(sid) || sid.Equals(CreatorOwnerSid))
+                        continue;
+                    if ((rule.Rights & WriteRights) != 0) return "writable by " + sid;
+                }
+                return null;
+            }
+        }
     }
 }
