@@ -15,12 +15,6 @@ namespace CalteDex
 {
     public static class SecureDir
     {
-        private static readonly SecurityIdentifier SystemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-        private static readonly SecurityIdentifier AdminsSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-        // A placeholder, not a principal: it only passes rights on to whoever creates an entry,
-        // and creating one already needs a right this check refuses.
-        private static readonly SecurityIdentifier CreatorOwnerSid = new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null);
-
         // Every right that changes the folder, its entries or their security. The two raw bits are
         // GENERIC_ALL and GENERIC_WRITE, which inherit-only entries may carry unmapped.
         private const FileSystemRights WriteRights = FileSystemRights.WriteData | FileSystemRights.AppendData |
@@ -30,7 +24,8 @@ namespace CalteDex
 
         public static bool IsTrustedOwner(SecurityIdentifier owner)
         {
-            return owner != null && (owner.Equals(SystemSid) || owner.Equals(AdminsSid));
+            return owner != null &&
+                (owner.IsWellKnown(WellKnownSidType.LocalSystemSid) || owner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid));
         }
 
         /// <summary>False, with a log line saying why, unless the folder is there and trusted.</summary>
@@ -67,8 +62,11 @@ namespace CalteDex
                 foreach (var rule in acl.GetAccessRules(true, true, typeof(SecurityIdentifier)).Cast<AccessRule<FileSystemRights>>())
                 {
                     var sid = (SecurityIdentifier)rule.IdentityReference;
-                    // Deny entries only take rights away.
-                    if (rule.AccessControlType != AccessControlType.Allow || IsTrustedOwner(sid) || sid.Equals(CreatorOwnerSid))
+                    // Deny entries only take rights away. CREATOR OWNER is a placeholder, not a
+                    // principal: it passes rights on to whoever creates an entry, which already
+                    // needs a right this check refuses.
+                    if (rule.AccessControlType != AccessControlType.Allow || IsTrustedOwner(sid) ||
+                        sid.IsWellKnown(WellKnownSidType.CreatorOwnerSid))
                         continue;
                     if ((rule.Rights & WriteRights) != 0) return "writable by " + sid;
                 }
