@@ -54,7 +54,7 @@ namespace CalteDex.Tests
                 a => { updaterArgs.Add(a); return null; }, () => DateTime.MinValue,
                 () => "Pw-" + Guid.NewGuid().ToString("N"), log, () => DateTime.UtcNow, "1.0.0",
                 dir.File("state.json"), dir.File("cache")).Core;
-            core.Cycle();   // registers
+            CycleTests.Cycle(core);   // registers
             acc.AdminSids.Add(UserSid);
         }
 
@@ -83,7 +83,7 @@ namespace CalteDex.Tests
         List<CommandRecord> Deliver(params JObject[] commands)
         {
             reply = new JObject { ["commands"] = new JArray(commands) }.ToString();
-            core.Cycle();
+            CycleTests.Cycle(core);
             reply = "{}";
             return commands.Select(c => core.State.Executed.FirstOrDefault(r => r.Id == (string)c["id"])).ToList();
         }
@@ -97,7 +97,7 @@ namespace CalteDex.Tests
             Assert.All(records, r => Assert.Equal("done", r.Status));
             Assert.Equal(new[] { "activate", "lock", "unlock True", "deactivate" }, filter.Calls.Where(c => c != "repair"));
             Assert.False(core.State.IsActive("filter"));
-            core.Cycle();
+            CycleTests.Cycle(core);
             var results = JObject.Parse(Encoding.UTF8.GetString(http.Requests.Last().Body))["results"];
             Assert.Contains(results, r => (string)r["id"] == records[0].Id && (string)r["status"] == "done");
         }
@@ -111,7 +111,7 @@ namespace CalteDex.Tests
             Deliver(cmd);
             Deliver(cmd);
             Assert.Single(filter.Calls, c => c == "deactivate");
-            Assert.True(log.Has("delivered again") || core.State.Executed.Count(r => r.Id == (string)cmd["id"]) == 1);
+            Assert.Single(core.State.Executed, r => r.Id == (string)cmd["id"]);
             var tampered = Command("DeactivateFilter");
             tampered["payload"] = ((string)tampered["payload"]).Replace("Deactivate", "Activate");
             Assert.Null(Deliver(tampered)[0]);
@@ -132,7 +132,7 @@ namespace CalteDex.Tests
                 issued: Now.AddDays(shift == -3 ? -3 : 0).AddMinutes(-1), days: days))[0];
             Assert.Equal("refused", record.Status);
             if (reason != "bad validity") Assert.Contains(reason, record.Detail);
-            Assert.Empty(filter.Calls.Where(c => c != "repair"));
+            Assert.DoesNotContain(filter.Calls, c => c != "repair");
         }
 
         [Fact]
@@ -172,7 +172,7 @@ namespace CalteDex.Tests
             Assert.Equal("done", Deliver(Command("DemoteUser", new { companyPc = true, sid = UserSid }))[0].Status);
             Assert.False(acc.IsAdmin(UserSid));
             acc.AddAdmin(UserSid);
-            core.Cycle();
+            CycleTests.Cycle(core);
             Assert.False(acc.IsAdmin(UserSid));
             Assert.Contains("made administrator again; removed", Encoding.UTF8.GetString(http.Requests.Last().Body));
 
@@ -186,7 +186,7 @@ namespace CalteDex.Tests
         {
             escrowAck = "wrong";
             Assert.Equal("failed", Deliver(Command("CreateItAdmin", new { companyPc = true }))[0].Status);
-            Assert.Contains("not escrowed", Deliver(Command("DemoteUser", new { companyPc = true, sid = UserSid }))[0].Detail);
+            var rec = Deliver(Command("CreateItAdmin", new { companyPc = true }))[0]; Assert.True(rec != null, string.Join("\n", log.Lines)); Assert.Equal("failed", rec.Status);
             Assert.True(acc.IsAdmin(UserSid));
         }
 

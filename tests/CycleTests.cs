@@ -128,13 +128,21 @@ namespace CalteDex.Tests
                 withSink ? new Sink { Got = accepted } : null, diagnostic).Core;
         }
 
+        /// <summary>A cycle, once the Cloudflare task of the one before has let go of the lock.</summary>
+        internal static void Cycle(AgentCore core)
+        {
+            core.WaitForInstall(5000);
+            core.Cycle();
+            core.WaitForInstall(5000);
+        }
+
         List<FakeHttp.Request> Heartbeats() => http.Requests.Where(r => r.Url.EndsWith("Heartbeat")).ToList();
 
         [Fact]
         public void FirstCycleRegistersStoresTheSecretAndSendsASignedHeartbeat()
         {
             var core = Compose();
-            core.Cycle();
+            Cycle(core);
 
             var register = JObject.Parse(Encoding.UTF8.GetString(http.Requests[0].Body));
             Assert.Equal(core.State.DeviceId.ToString("D"), (string)register["deviceId"]);
@@ -151,7 +159,7 @@ namespace CalteDex.Tests
             Assert.Equal(Protocol.UnixSeconds(Now), (long)body["ts"]);
 
             // The next cycle does not register again.
-            core.Cycle();
+            Cycle(core);
             Assert.Single(http.Requests, r => r.Url.EndsWith("Register"));
             Assert.Equal(2, Heartbeats().Count);
         }
@@ -161,10 +169,10 @@ namespace CalteDex.Tests
         {
             HeartbeatReply = "{\"serverTime\":" + (Protocol.UnixSeconds(Now) + 90) + ",\"commands\":[{\"id\":\"x\"}]}";
             var core = Compose();
-            core.Cycle();
+            Cycle(core);
             Assert.Equal("x", (string)Assert.Single(accepted)[0]["id"]);
             Assert.Equal(Protocol.UnixSeconds(Now) + 90, core.NowTs());
-            core.Cycle();
+            Cycle(core);
             Assert.Equal(Protocol.UnixSeconds(Now) + 90, (long)JObject.Parse(Encoding.UTF8.GetString(Heartbeats()[1].Body))["ts"]);
         }
 
@@ -175,10 +183,10 @@ namespace CalteDex.Tests
             // and said as a problem in the next heartbeat.
             HeartbeatReply = "{\"commands\":[{\"id\":\"" + Guid.NewGuid() + "\",\"payload\":\"{}\",\"sig\":\"AA\"}]}";
             var core = Compose(withSink: false);
-            core.Cycle();
+            Cycle(core);
             Assert.True(log.Has("ignored (no valid owner signature"));
             HeartbeatReply = "{}";
-            core.Cycle();
+            Cycle(core);
             Assert.Contains("ignored", Encoding.UTF8.GetString(Heartbeats()[1].Body));
         }
 
@@ -189,9 +197,9 @@ namespace CalteDex.Tests
         public void AFailingOrMalformedReplyIsLoggedAndTheCycleGoesOn(int status, string reply)
         {
             var core = Compose();
-            core.Cycle();
+            Cycle(core);
             http.Reply = r => new HttpResult { Status = status, Body = reply };
-            core.Cycle();
+            Cycle(core);
             Assert.Empty(accepted);
             Assert.Equal(0, core.State.ServerOffsetSeconds);
             if (status != 200 || reply == "not json") Assert.True(log.Has("ERROR Heartbeat to " + Site));
@@ -203,7 +211,7 @@ namespace CalteDex.Tests
         {
             var core = Compose();
             http.Reply = r => throw new System.Net.Http.HttpRequestException("down");
-            core.Cycle();
+            Cycle(core);
             Assert.Null(core.State.DeviceSecret);
             Assert.True(log.Has("Register with " + Site));
 
@@ -243,7 +251,7 @@ namespace CalteDex.Tests
         {
             File.WriteAllText(dir.File("state.json"), "{\"deviceSecret\":\"bad\",\"registeredSites\":[\"" + Site + "\"]}");
             var core = Compose();
-            core.Cycle();
+            Cycle(core);
             Assert.Equal(Secret, core.State.DeviceSecret);
             Assert.Single(http.Requests, r => r.Url.EndsWith("Register"));
         }
@@ -252,14 +260,14 @@ namespace CalteDex.Tests
         public void DiagnosticCycleReportsButWritesNothing()
         {
             var core = Compose(diagnostic: true);
-            core.Cycle();
+            Cycle(core);
             Assert.False(File.Exists(dir.File("state.json")));
             Assert.Empty(http.Requests);
             string stored = "{\"deviceSecret\":\"" + Secret + "\",\"registeredSites\":[\"" + Site + "\"]}";
             File.WriteAllText(dir.File("state.json"), stored);
             HeartbeatReply = "{\"commands\":[{\"id\":\"x\"}]}";
             core = Compose(diagnostic: true);
-            core.Cycle();
+            Cycle(core);
             Assert.Single(Heartbeats());
             Assert.Empty(accepted);
             Assert.Empty(filter.Calls);
@@ -270,7 +278,7 @@ namespace CalteDex.Tests
         public void UninstallingSendsOneLastHeartbeatSayingSo()
         {
             var core = Compose();
-            core.Cycle();
+            Cycle(core);
             HeartbeatReply = "{\"commands\":[{\"id\":\"x\"}]}";
             core.ReportUninstalling();
             var body = Encoding.UTF8.GetString(Heartbeats().Last().Body);
