@@ -84,6 +84,17 @@ namespace CalteDex.Tests
             Assert.Equal("off", reg.GetString("SOFTWARE\\Policies\\Google\\Chrome", "DnsOverHttpsMode"));
         }
 
+        [Fact]
+        public void Repair_RestoresTheVariantTheStateAsksFor()
+        {
+            Installer().ApplyToken(s, Token(), true);
+            s.Functions = new List<string> { "filter", "lock" };
+            string live = Path.Combine(mdm, "mdm.xml");
+            File.WriteAllText(live, "edited");
+            Assert.Contains(Filter(new FakeRegistry()).Repair(s), l => l.Contains("mdm.xml) was changed or deleted; restored"));
+            Assert.Equal(File.ReadAllText(Path.Combine(staging, "mdm.locked.xml")), File.ReadAllText(live));
+        }
+
         [Theory]
         [InlineData("mdm.locked.xml", "edit")]
         [InlineData("mdm.posture.xml", "delete")]
