@@ -171,7 +171,7 @@ namespace CalteDex
         /// <summary>
         /// Converts SDDL text into the binary descriptor that the native create call takes.
         /// </summary>
-        private static byte[] Sd(string sddl)
+        internal static byte[] Sd(string sddl)
         {
             var sd = new RawSecurityDescriptor(sddl);
             var b = new byte[sd.BinaryLength];

@@ -9,7 +9,6 @@
  * and the signature checks go through replaceable delegates and fields.
  */
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Security;
 using System.Security.Cryptography;
@@ -46,20 +45,8 @@ namespace CalteDex
 
         public static bool DownloadFile(string url, string path) { return UpdateLauncher.HttpDownload(url, path); }
 
-        public static int RunMsiexec(string args)
-        {
-            ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "msiexec.exe"), args)
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-            };
-            using (Process p = Process.Start(psi))
-            {
-                // An install may take minutes; one that has not ended after ten is given up as -1.
-                if (!p.WaitForExit(600000)) { try { p.Kill(); } catch (Exception) { } return -1; }
-                return p.ExitCode;
-            }
-        }
+        // An install may take minutes; one that has not ended after ten is given up as -1.
+        public static int RunMsiexec(string args) { return FilterControl.RunSystemTool("msiexec.exe", args, 600000); }
 
         /// <summary>The last install failure; null once the client is there.</summary>
         public string LastProblem { get; private set; }

@@ -333,18 +333,23 @@ namespace CalteDex
                 sc.Start();
         }
 
-        private static int RunRealSc(string args)
+        // On timeout -1 comes back, which Repair reports as a non-zero sc exit.
+        private static int RunRealSc(string args) { return RunSystemTool("sc.exe", args, 30000); }
+
+        /// <summary>
+        /// Runs a program from the system folder without a window and returns its exit code;
+        /// one still running after timeoutMs is killed where possible and gives -1.
+        /// </summary>
+        internal static int RunSystemTool(string exe, string args, int timeoutMs)
         {
-            ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "sc.exe"), args)
+            ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, exe), args)
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
             using (Process p = Process.Start(psi))
             {
-                // WaitForExit waits up to 30000 ms. On timeout the process is killed where
-                // possible and -1 is returned, which Repair reports as a non-zero sc exit.
-                if (!p.WaitForExit(30000)) { try { p.Kill(); } catch (Exception) { } return -1; }
+                if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch (Exception) { } return -1; }
                 return p.ExitCode;
             }
         }

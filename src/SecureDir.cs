@@ -34,10 +34,7 @@ namespace CalteDex
             try
             {
                 // Full control for SYSTEM and Administrators only, inherited by what is put inside.
-                var sd = new RawSecurityDescriptor("D:P(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)");
-                var b = new byte[sd.BinaryLength];
-                sd.GetBinaryForm(b, 0);
-                NativeFile.CreateDirectory(dir, b);
+                NativeFile.CreateDirectory(dir, AgentPaths.Sd("D:P(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)"));
                 string problem = WhyUntrusted(dir);
                 if (problem == null) return true;
                 log.Error("Folder not trusted (" + problem + "): " + dir);
