@@ -98,18 +98,17 @@ namespace CalteDex
             try
             {
                 // CreateFromSignedFile throws CryptographicException for a file without a
-                // signature, and that becomes null here. The copy holds its own context, so the
-                // first certificate is disposed at once.
-                using (var handle = X509Certificate.CreateFromSignedFile(path))
-                    return handle == null ? null : new X509Certificate2(handle);
+                // signature, and that becomes null here.
+                var handle = X509Certificate.CreateFromSignedFile(path);
+                return handle == null ? null : new X509Certificate2(handle);
             }
             catch (System.Security.Cryptography.CryptographicException) { return null; }
         }
 
         public static string SignerSubject(string path)
         {
-            using (X509Certificate2 c = Signer(path))
-                return c == null ? null : c.Subject;
+            X509Certificate2 c = Signer(path);
+            return c == null ? null : c.Subject;
         }
 
         // True only when the subject has exactly one O attribute and its value is "Cloudflare, Inc.".
@@ -166,9 +165,9 @@ namespace CalteDex
 
         public static string SignerThumbprint(string path)
         {
+            X509Certificate2 c = Signer(path);
             // The thumbprint is read without IsTrusted's chain check.
-            using (X509Certificate2 c = Signer(path))
-                return c == null ? null : c.Thumbprint;
+            return c == null ? null : c.Thumbprint;
         }
     }
 }
