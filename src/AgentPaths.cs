@@ -158,9 +158,9 @@ namespace CalteDex
             try { return NativeFile.CreateDirectory(dir, Sd("O:BAD:P(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)")); }
             catch (Win32Exception e)
             {
-                // Only error 1307 falls through to the retry without an owner; any other failure
-                // becomes an IOException that stops startup.
-                if (e.NativeErrorCode != 1307) throw new IOException("Data folder could not be created (" + e.Message + "): " + dir, e);
+                // Only ErrorInvalidOwner falls through to the retry without an owner; any other
+                // failure becomes an IOException that stops startup.
+                if (e.NativeErrorCode != NativeFile.ErrorInvalidOwner) throw new IOException("Data folder could not be created (" + e.Message + "): " + dir, e);
             }
             // An owner that may not be set is left out. WhyUntrusted then
             // looks at what was really created.
@@ -196,7 +196,7 @@ namespace CalteDex
             {
                 // The two error codes treated as missing return "", which tells the caller to
                 // create the folder again; any other open failure counts as untrusted.
-                if (h.IsInvalid) return (native == 2 || native == 3) ? "" : "cannot be opened, error " + native;
+                if (h.IsInvalid) return (native == NativeFile.ErrorFileNotFound || native == NativeFile.ErrorPathNotFound) ? "" : "cannot be opened, error " + native;
                 var info = NativeFile.Info(h);
                 // The reparse check comes before any security read, so a junction is rejected
                 // whatever its ACL says.

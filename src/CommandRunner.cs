@@ -127,8 +127,8 @@ namespace CalteDex
             public int Deferred;   // next heartbeat
             /// <summary>
             /// Starts at the count that AgentState.ProtectedCount reports and grows by one per
-            /// record appended in this batch, so the 5000 ceiling also covers entries of the same
-            /// batch.
+            /// record appended in this batch, so AgentState.ExecutedCeiling also covers entries of
+            /// the same batch.
             /// </summary>
             public int Protected;  // included in the storage-limit check
         }
@@ -219,9 +219,8 @@ namespace CalteDex
             }
             if (batch.Held > 0)
             {
-                // The literal matches the ceiling tested in AcceptOne.
                 string msg = batch.Held + " command(s) from " + site
-                    + " held: " + 5000
+                    + " held: " + AgentState.ExecutedCeiling
                     + " unexpired command records are stored (ceiling)";
                 SafeError(msg, null);
                 AddProblem(msg);
@@ -287,7 +286,7 @@ namespace CalteDex
                 return false;
             }
 
-            if (batch.Protected >= 5000)
+            if (batch.Protected >= AgentState.ExecutedCeiling)
             {
                 batch.Held += 1; // record store full
                 return false;
@@ -403,11 +402,11 @@ namespace CalteDex
             // case; Guid.Parse cannot fail because id came from a parsed GUID.
             if (!Guid.TryParseExact(Str(p["id"]) ?? "", "D", out payloadId) || payloadId != Guid.Parse(id))
                 return null;
-            DateTime xx;
+            DateTime expiry;
             // Only the expiry format is checked here; version, issuedAt and validity length are
             // checked in CheckEnvelope, so a repeat needs only signature, id and expiry.
-            if (!TryTime(p["expiresAt"], out xx)) return null;
-            expires = xx;
+            if (!TryTime(p["expiresAt"], out expiry)) return null;
+            expires = expiry;
             return p;
         }
 

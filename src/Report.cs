@@ -77,7 +77,7 @@ namespace CalteDex
             // snapshot.
             CloudflareStatus cf = p.Cloudflare();
             // The seven-day window is measured from the current clock, not from the ts argument.
-            DateTime since = DateTime.UtcNow.AddDays(-7);
+            DateTime since = DateTime.UtcNow.AddDays(-CommandRunner.ReportDays);
             return new HeartbeatBody
             {
                 DeviceId = s.DeviceId,
@@ -93,7 +93,7 @@ namespace CalteDex
                 TrustedKeyFingerprint = KeyFingerprint(c.OwnerSignKeys),
                 CfToken = cfToken,
                 DemotedSids = s.DemotedSids.ToList(),
-                Results = s.Executed.Where(r => r.AtUtc >= since).Reverse().Take(20)
+                Results = s.Executed.Where(r => r.AtUtc >= since).Reverse().Take(CommandRunner.ReportCount)
                     .Select(r => new ResultBody { Id = r.Id, Status = r.Status, Detail = r.Detail }).ToList(),
             };
         }
