@@ -99,8 +99,8 @@ namespace CalteDex
             {
                 // CreateFromSignedFile throws CryptographicException for a file without a
                 // signature, and that becomes null here.
-                var handle = X509Certificate.CreateFromSignedFile(path);
-                return handle == null ? null : new X509Certificate2(handle);
+                var certificate = X509Certificate.CreateFromSignedFile(path);
+                return certificate == null ? null : new X509Certificate2(certificate);
             }
             catch (System.Security.Cryptography.CryptographicException) { return null; }
         }

@@ -207,8 +207,8 @@ namespace CalteDex
             // A 204 carries no Content-Length.
             if (res.Status != 204) head.Append("Content-Length: ").Append(body.Length).Append("\r\n");
             head.Append("Connection: close\r\n\r\n");
-            byte[] h8 = Encoding.ASCII.GetBytes(head.ToString());
-            s.Write(h8, 0, h8.Length);
+            byte[] headBytes = Encoding.ASCII.GetBytes(head.ToString());
+            s.Write(headBytes, 0, headBytes.Length);
             s.Write(body, 0, body.Length);
             s.Flush();
         }

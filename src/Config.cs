@@ -128,9 +128,9 @@ namespace CalteDex
         {
             // Arrays that would otherwise merge with the defaults below accumulate on the
             // object a default constructor already filled in. Empty is empty here.
-            var jset = new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace };
+            var settings = new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace };
             // A JSON literal null deserializes to null, so an all-default config takes its place.
-            var cfg = JsonConvert.DeserializeObject<AgentConfig>(json, jset) ?? new AgentConfig();
+            var cfg = JsonConvert.DeserializeObject<AgentConfig>(json, settings) ?? new AgentConfig();
             if (cfg.BridgePorts == null || cfg.BridgePorts.Count == 0)
                 cfg.BridgePorts = new List<int>(DefaultBridgePorts);
             if (cfg.Cloudflare == null) cfg.Cloudflare = new CloudflareSettings();

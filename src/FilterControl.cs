@@ -211,10 +211,10 @@ namespace CalteDex
             {
                 // A non-empty result is reported with its entries joined by commas; an empty one
                 // adds no line.
-                List<string> page = BrowserPolicies.ApplyDoh(reg);
-                if (page.Count > 0)
+                List<string> changes = BrowserPolicies.ApplyDoh(reg);
+                if (changes.Count > 0)
                     done.Add("Browser secure-DNS policy was removed or changed; re-applied (" +
-                             string.Join(", ", page) + ")");
+                             string.Join(", ", changes) + ")");
             }
             catch (Exception e)
             {
@@ -234,10 +234,10 @@ namespace CalteDex
                     // The start type is set to automatic before starting. The restart line is
                     // added before the start attempt, with sc's exit code appended only when it is
                     // non-zero, and a failed start adds a separate line.
-                    int cfg = runSc("config \"" + svc.Name + "\" start= auto");
-                    log.Info("sc config " + svc.Name + " exit " + cfg);
+                    int configExit = runSc("config \"" + svc.Name + "\" start= auto");
+                    log.Info("sc config " + svc.Name + " exit " + configExit);
                     done.Add("Cloudflare service was stopped; restarted" +
-                             (cfg != 0 ? " (sc config exit " + cfg + ")" : ""));
+                             (configExit != 0 ? " (sc config exit " + configExit + ")" : ""));
                     // Only InvalidOperationException, which ServiceController.Start throws when
                     // the service cannot start, is caught here; anything else falls to the outer
                     // catch.
@@ -269,8 +269,8 @@ namespace CalteDex
             // logged and do not stop the loop or the mdm.xml deletion.
             foreach (string code in PickWarpCodes(ListProducts()))
             {
-                int code2 = RunMsiexec("/x " + code + " /qn /norestart");
-                log.Info("Cloudflare uninstall " + code + " exit " + code2);
+                int exitCode = RunMsiexec("/x " + code + " /qn /norestart");
+                log.Info("Cloudflare uninstall " + code + " exit " + exitCode);
             }
             if (File.Exists(MdmPath)) File.Delete(MdmPath);
         }
@@ -309,8 +309,8 @@ namespace CalteDex
                 foreach (string name in r.GetSubKeyNames())
                 using (RegistryKey sub = r.OpenSubKey(name))
                 {
-                    string dn = sub == null ? null : sub.GetValue("DisplayName") as string;
-                    if (dn != null) all.Add(new KeyValuePair<string, string>(name, dn));
+                    string displayName = sub == null ? null : sub.GetValue("DisplayName") as string;
+                    if (displayName != null) all.Add(new KeyValuePair<string, string>(name, displayName));
                 }
             }
             return all;

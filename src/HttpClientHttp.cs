@@ -26,16 +26,16 @@ namespace CalteDex
         private static readonly HttpClient DefaultClient = CreateClient(TimeSpan.FromSeconds(20));
 
         // Redirects off. No headers logged.
-        private readonly HttpClient Client;
+        private readonly HttpClient client;
 
         public HttpClientHttp()
         {
-            Client = DefaultClient;
+            client = DefaultClient;
         }
 
         public HttpClientHttp(TimeSpan timeout)
         {
-            Client = CreateClient(timeout);
+            client = CreateClient(timeout);
         }
 
         private static HttpClient CreateClient(TimeSpan timeout)
@@ -55,7 +55,7 @@ namespace CalteDex
                     req.Headers.TryAddWithoutValidation(kv.Key, kv.Value);
                 // Blocks until the response arrives. A timeout or network failure surfaces as an
                 // exception, which EscrowPoster catches and retries.
-                using (HttpResponseMessage resp = Client.SendAsync(req).GetAwaiter().GetResult())
+                using (HttpResponseMessage resp = client.SendAsync(req).GetAwaiter().GetResult())
                     return new HttpResult { Status = (int)resp.StatusCode, Body = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult() };
             }
         }
