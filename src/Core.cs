@@ -284,7 +284,6 @@ namespace CalteDex
                 }
                 else
                 {
-                    cfNow = null;
                     // A failing probe leaves cfNow null: ApplyToken is then told Cloudflare is not
                     // installed, and the snapshot reports a default status.
                     try { cfNow = probe.Cloudflare(); }
@@ -434,8 +433,7 @@ namespace CalteDex
 
         private bool Save()
         {
-            // A device in hand-over must leave no circuit behind of its own: the state documents
-            // it as it was at the moment of transfer.
+            // Read-only mode writes nothing, so the state file stays as it was.
             if (ReadOnly) return false;
             // Two overlapping heartbeats would otherwise both save from the same temporary
             // file name and leave a half-written state.
